@@ -8,6 +8,8 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.Caching;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -22,6 +24,33 @@ namespace DallaTec
         private const string PRODUCTMANUFACTURER = @"Artemis.xyz";
         private const string PRODUCTNAME = @"DallaTec Excel Add-In";
         public static bool isDynamicArraysSupported = false;
+
+        /// <summary>
+        /// The log comes first so that every later step can write to it; the update check runs in
+        /// the background.
+        /// </summary>
+        public void AutoOpen()
+        {
+            Log.Logger = new LoggerConfiguration().WriteTo.File(GetLogFile()).CreateLogger();
+            userData = new UserData();
+            isDynamicArraysSupported = ExcelUtils.IsDynamicArraysSupported();
+
+            var functions = typeof(Functions.FunctionsCommon).Assembly.GetTypes()
+                .Where(t => t.Namespace == typeof(Functions.FunctionsCommon).Namespace)
+                .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static))
+                .Where(m => Functions.FunctionsCommon.UserDefinedFunctions.Contains(m.Name))
+                .ToList();
+            ExcelIntegration.RegisterMethods(functions);
+            IntelliSenseServer.Install();
+
+            var xlApp = (Microsoft.Office.Interop.Excel.Application)ExcelDnaUtil.Application;
+            xlApp.WorkbookActivate += ExcelApp_WorkbookActivate;
+            xlApp.WorkbookOpen += ExcelApp_WorkbookOpen;
+            xlApp.NewWorkbook += ExcelApp_NewWorkbook;
+
+            _ = CheckForUpdatesAsync(xlApp);
+            Log.Information("{AddInName} opened; functions registered: {Functions}.", DnaLibrary.CurrentLibrary.Name, string.Join(", ", functions.Select(f => f.Name)));
+        }
 
         /// <summary>
         /// Order matters on shutdown: IntelliSense, the HTTP client and the cache are released

@@ -17,7 +17,7 @@ namespace DallaTec
         private const string PROPS_KEY_AMPLITUDE_BASE_EVENT_ID = "AMPLITUDE_BASE_EVENT_ID";
         private const int AMPLITUDE_EVENTS_UPLOAD_INTERVAL_MINUTES = 10;
         private const string AMPLITUDE_API_KEY = "YOUR_AMPLITUDE_API_KEY";
-        public const string AMPLITUDE_URL_BATCH_EVENT_UPLOAD = "https://api2.amplitude.com";
+        public static readonly string AMPLITUDE_URL_BATCH_EVENT_UPLOAD = Environment.GetEnvironmentVariable("DALLATEC_AMPLITUDE_URL") ?? "https://api2.amplitude.com";
         private static MemoryCache? cache = null;
         private const String MEMORYCACHENAME = "ARTEMISAMPLITUDE";
 

@@ -1,6 +1,6 @@
 using DallaTec.Helpers;
 using DallaTec.Utils;
-using Amplitude;
+using static DallaTec.Amplitude;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -24,7 +24,6 @@ using DallaTec;
 using System.Runtime.Caching;
 using ExcelDna.Integration;
 using static DallaTec.API.VersionChecker;
-using DallaTec.Models;
 namespace DallaTec
 {
 
@@ -34,8 +33,8 @@ namespace DallaTec
         #region Constants
 
         static HttpClient httpClient;
-        private const string BASE_PATH_SVC = "https://data.vendor.example";
-        private const string STATIC_BASE_PATH = "https://static.vendor.example/sheets";
+        private static readonly string BASE_PATH_SVC = Environment.GetEnvironmentVariable("DALLATEC_DATA_URL") ?? "https://data.vendor.example";
+        private static readonly string STATIC_BASE_PATH = Environment.GetEnvironmentVariable("DALLATEC_STATIC_URL") ?? "https://static.vendor.example/sheets";
         private const string STATIC_VERSIONS_PATH = "/versions/";
         private const string STATIC_TEMPLATES_PATH = "/templates/";
         private const string IS_API_KEY_VALID_PATH = "/is-dallatec-key-valid/";
@@ -435,7 +434,7 @@ namespace DallaTec
         }
         private static string BuildSearchUrl(string symbol)
         {
-            var paramSearchPath = "https://data.vendor.example/param-search/";
+            var paramSearchPath = $"{BASE_PATH_SVC}{PARAM_SEARCH_PATH}";
             var uriBuilder = new UriBuilder(paramSearchPath);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["q"] = symbol;
@@ -469,7 +468,7 @@ namespace DallaTec
         }
         private static string BuildAllMetricsUrl()
         {
-            var paramSearchPath = "https://data.vendor.example/metric/?assetClass=crypto";
+            var paramSearchPath = $"{BASE_PATH_SVC}{ALL_METRICS_PATH}?assetClass=crypto";
             var uriBuilder = new UriBuilder(paramSearchPath);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             uriBuilder.Query = query.ToString();
@@ -502,12 +501,48 @@ namespace DallaTec
         }
         private static string BuildSupportedMetricsUrl(string symbol)
         {
-            var paramSearchPath = "https://data.vendor.example/supported-metrics/";
+            var paramSearchPath = $"{BASE_PATH_SVC}{SUPPORTED_METRICS_PATH}";
             var uriBuilder = new UriBuilder(paramSearchPath);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["symbol"] = symbol;
             uriBuilder.Query = query.ToString();
             return uriBuilder.Uri.AbsoluteUri;
+        }
+
+        public static ValidationResponse GetLists()
+        {
+            return GetDeserialized<FBlists>(BuildSearchUrl(""));
+        }
+
+        public static ValidationResponse GetAllMetrics()
+        {
+            return GetDeserialized<MetricData>(BuildAllMetricsUrl());
+        }
+
+        public static ValidationResponse GetSupportedMetrics(string symbol)
+        {
+            return GetDeserialized<MetricData>(BuildSupportedMetricsUrl(symbol));
+        }
+
+        /// <summary>
+        /// For the formula builder, which runs on the UI thread and needs the answer at once: the
+        /// request is waited for on a pool thread instead of answering #N/A.
+        /// </summary>
+        private static ValidationResponse GetDeserialized<T>(string url)
+        {
+            try
+            {
+                OpenHTTPclient();
+                LogDebug("GetDeserialized", "url", url);
+                ValidationResponse response = GetResponseV1(Task.Run(() => httpClient.GetAsync(url))).Result;
+                return response.Valid ? new ValidationResponse() { Value = JsonConvert.DeserializeObject<T>(response.Value.ToString()), Valid = true }
+                                      : response;
+            }
+            catch (Exception ex)
+            {
+                LogError("GetDeserialized", ex, url, null);
+                return new ValidationResponse() { Value = ex.Message, Valid = false };
+            }
         }
 
         static object ProcessResponse(object response)
@@ -548,7 +583,7 @@ namespace DallaTec
         }
         private static string BuildSymbolInfoUrl(string symbol)
         {
-            var paramSearchPath = "https://data.vendor.example/data-router/symbol-info/";
+            var paramSearchPath = $"{BASE_PATH_SVC}{SYMBOL_INFO_PATH}";
             var uriBuilder = new UriBuilder(paramSearchPath);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["searchKey"] = symbol;
@@ -718,7 +753,7 @@ namespace DallaTec
 
         private static string BuildArtemisAPIkeyValidationUrl(string apiKey)
         {
-            var paramSearchPath = "https://data.vendor.example/is-dallatec-key-valid/";
+            var paramSearchPath = $"{BASE_PATH_SVC}{IS_API_KEY_VALID_PATH}";
             var uriBuilder = new UriBuilder(paramSearchPath);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["dallaTecAPIKey"] = apiKey;
@@ -769,7 +804,7 @@ namespace DallaTec
                     item.event_properties.plugin_type = "Excel VSTO";
                 }
                 
-                string url = "https://api2.amplitude.com/batch";
+                string url = $"{AMPLITUDE_URL_BATCH_EVENT_UPLOAD}/batch";
 
 
 

@@ -1,7 +1,6 @@
 using DallaTec.Utils;
 using DallaTec.Helpers;
 using DallaTec.Functions;
-using DallaTec.Metrics.Events;
 using ExcelDna.Integration;
 using Newtonsoft.Json;
 using Serilog;
@@ -39,7 +38,7 @@ namespace DallaTec.Functions
                 }
 
                 // Usage is recorded only after the query id and service key pass validation.
-                Amplitude.AddAmplitudeEvent(AMPLITUDE_EVENT_TYPE_ARTDUNE, queryId:queryId);
+                Amplitude.AddAmplitudeEvent(AMPLITUDE_EVENT_TYPE_ARTDUNE, queryID:queryId);
 
                 // A refresh request for the calling cell is consumed here, so each queued refresh
                 // is cleared once the cell recalculates.
@@ -79,7 +78,7 @@ namespace DallaTec.Functions
                         {
                             // Can be thrown if the API request fails.
                             Log.Error(e, $"Data - ARTDUNE; queryId: {queryId}; result: {JsonConvert.SerializeObject(webRes)}");
-                            return FunctionsCommon.ThrowDataError("ARTDUNE", webRes);
+                            return FunctionsCommon.ThrowDataError("ARTDUNE", webRes, null, null);
                         }
 
                         // A null body, missing data list or empty list all return "No data", which

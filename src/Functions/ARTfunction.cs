@@ -20,6 +20,12 @@ namespace DallaTec.Functions
     internal class ARTfunction
     {
         /// <summary>
+        /// ART under its second name.
+        /// </summary>
+        public static object ARTRANGE(object symbol, object metric, object startDate, object endDate = null, string sortOrder = "Asc", bool showDates = false, bool hideWeekends = false)
+            => ART(symbol, metric, startDate, endDate, sortOrder, showDates, hideWeekends);
+
+        /// <summary>
         /// Returns either an object[,] grid or a single message value. Input errors are returned as
         /// text rather than thrown, so they appear in the calling cell.
         /// </summary>

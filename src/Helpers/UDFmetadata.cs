@@ -116,5 +116,17 @@ namespace DallaTec.Helpers
         public int token_market_cap_rank { get; set; }
     }
 
+    /// <summary>
+    /// One row of ARTINFO's help table; the properties are read by reflection in this order.
+    /// </summary>
+    public class ArtInfoParameters
+    {
+        public string param1 { get; set; }
+        public string param2 { get; set; }
+        public string param3 { get; set; }
+        public string param4 { get; set; }
+        public string description { get; set; }
+    }
+
     #endregion
 }

@@ -205,8 +205,8 @@ namespace DallaTec.UI
             }
             else if (metricListItems.Count > 0)
             {
-                List<KeyValuePair<string, string>> catValPairs = MetricTransformer.TransformBackendMetricsToFrontendMetrics(metricListItems);
-                return MetricTransformer.CreateMetricCategories(catValPairs);
+                MetricObject metricObject = MetricTransformer.TransformBackendMetricsToFrontendMetrics(metricListItems);
+                return MetricTransformer.CreateMetricCategories(metricObject);
             }
             else
             {
@@ -355,7 +355,7 @@ namespace DallaTec.UI
             if (activeCell != null)
             {
                 // Get the address of the active cell in A1 format
-                activeCellStr = activeCell.Address[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+                activeCellStr = activeCell.get_Address(Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
             }
 
             // Activate range selection
@@ -387,7 +387,7 @@ namespace DallaTec.UI
                     range = range.Cells[1, 1];
                 }
                 // Set the range address to the text box
-                textBox.Text = range.Address[false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+                textBox.Text = range.get_Address(false, false, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
                 textBox.Enabled = false;
                 textBox.Visible = true;
                 return true;
@@ -411,7 +411,7 @@ namespace DallaTec.UI
             Microsoft.Office.Interop.Excel.Range activeCell = xlApp.ActiveCell;
             // With the address arguments missing, the address comes back absolute, for example
             // $B$2. Addresses written after a pick are relative, for example B2.
-            return activeCell.Address[Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+            return activeCell.get_Address(Type.Missing, Type.Missing, Microsoft.Office.Interop.Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
         }
 
         private void radioButtonCellCell_CheckedChanged(object sender, EventArgs e)

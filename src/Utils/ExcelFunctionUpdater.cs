@@ -64,7 +64,7 @@ namespace DallaTec.Utils
                                     if (rng.HasArray)
                                     {
                                         // For an array formula, only one cell per array is returned.
-                                        string arrayAddress = rng.CurrentArray.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing];
+                                        string arrayAddress = rng.CurrentArray.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
                                         if (!addresses.Contains(arrayAddress))  // if array already in list, do nothing
                                         {
                                             addresses.Add(arrayAddress);
@@ -98,7 +98,7 @@ namespace DallaTec.Utils
                 foreach (var rng in FindUDFFormulaInRangeOrSheet(worksheet, selectedRange))
                 {
                     // update sync list with items needing refresh:
-                    string key = rng.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true, Type.Missing].ToLower();
+                    string key = rng.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true, Type.Missing).ToLower();
                     key = key.Replace("'", "");
                     Functions.FunctionsCommon.refreshList.Add(key);
 
@@ -135,8 +135,8 @@ namespace DallaTec.Utils
             catch (Exception ex)
             {
                 Log.Error(ex, "RefreshRange: selectedRange: {selectedRange}; unionRange: {unionRange}",
-                    selectedRange != null ? selectedRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : null,
-                    unionRange != null ? unionRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : null);
+                    selectedRange != null ? selectedRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1) : null,
+                    unionRange != null ? unionRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1) : null);
                 MessageBox.Show(ex.Message, "Error in RefreshRange", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -171,7 +171,7 @@ namespace DallaTec.Utils
             catch (Exception ex)
             {
                 Log.Error(ex, "RefreshSelection: selectedRange: {selectedRange}; worksheet: {worksheet}", 
-                    selectedRange != null ? selectedRange.Address[Type.Missing, Type.Missing, XlReferenceStyle.xlA1] : null,
+                    selectedRange != null ? selectedRange.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1) : null,
                     worksheet != null ? worksheet.Name : null);
                 MessageBox.Show(ex.Message, "Error in RefreshSelection", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -17,6 +17,7 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Microsoft.Office.Core;
+using Application = Microsoft.Office.Interop.Excel.Application;
 
 namespace DallaTec.Utils
 {
@@ -221,7 +222,7 @@ namespace DallaTec.Utils
 					string[] target = formulaToInsert.Split('=');
 					formula = "=" + target[1];
 
-					rng = (xlApp.ActiveSheet as Worksheet).Range[target[0]];
+					rng = (xlApp.ActiveSheet as Worksheet).get_Range(target[0]);
 					// Formula2 is used where dynamic arrays exist so that array results spill
 					// instead of being implicitly intersected.
 					if (AddIn.isDynamicArraysSupported)
@@ -238,7 +239,7 @@ namespace DallaTec.Utils
 
 				// The sample block is 2 rows by 3 columns starting at the active cell: a header
 				// row, then TODAY() and the two sample formulas.
-				dynamic rngMatrix = xlApp.ActiveCell.Resize[2, 3];
+				dynamic rngMatrix = xlApp.ActiveCell.get_Resize(2, 3);
 
 				formula =
 					string.Format("={0}(\"ETH\",\"PRICE\")",
@@ -262,13 +263,13 @@ namespace DallaTec.Utils
 					rngMatrix.Formula = arr;
 				}
 
-				var rngTarget = xlApp.ActiveCell.Offset[2, 0];
+				var rngTarget = xlApp.ActiveCell.get_Offset(2, 0);
 				// The cell below the block gets the date above it minus one and is then filled
 				// down 7 rows, listing dates counting back from yesterday. For example, with A1
 				// active, A2 holds TODAY(), A3 holds "=A2-1", and the fill runs through A9.
-				rngTarget.Formula = "=" + rngTarget.Offset[-1, 0].Address[false, false] + "-1";
+				rngTarget.Formula = "=" + rngTarget.get_Offset(-1, 0).get_Address(false, false) + "-1";
 
-				var rngAutoFill = rngTarget.Resize[7, 1];
+				var rngAutoFill = rngTarget.get_Resize(7, 1);
 				rngTarget.AutoFill(rngAutoFill, XlAutoFillType.xlFillDefault);
 				rngTarget.Columns.AutoFit();
 			}
