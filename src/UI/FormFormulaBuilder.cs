@@ -125,7 +125,7 @@ namespace DallaTec.UI
             ValidationResponse getMetricListResponse = null;
             var cacheExpiration = DateTime.Now.AddDays(1); // Cache expiration time
             //If cache is not empty, read from cache
-            if (cache[cacheKey] is List<MetricItem> cachedTable)
+            if (cache[cacheKey] is MetricData cachedTable)
             {
                 // Use the cached data
                 getMetricListResponse = new ValidationResponse() { Value = cachedTable, Valid = true };

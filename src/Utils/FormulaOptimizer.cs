@@ -1442,9 +1442,9 @@ namespace DallaTec.Utils
         }
 
         /// <summary>
-        /// Builds the argument list positionally: symbol, metric, then either a start and end date
-        /// or a single date, then order, show-dates and hide-weekends. Omitted optional arguments
-        /// are skipped rather than left blank, so a later option moves into an earlier slot.
+        /// Builds the argument list positionally: symbol, metric, start date, end date, order,
+        /// show-dates and hide-weekends. An omitted argument is left blank so that each later one
+        /// keeps its position; trailing blanks are dropped.
         /// </summary>
         private static string BuildFormula(ConsolidationPlan plan)
         {
@@ -1454,21 +1454,17 @@ namespace DallaTec.Utils
                 parameters.Add(plan.DateStartRef);
                 parameters.Add(plan.DateEndRef);
             }
-            else if (plan.DateConst is not null)
+            else
             {
-                parameters.Add(plan.DateConst);
+                parameters.Add(plan.DateConst ?? string.Empty);
+                parameters.Add(string.Empty);
             }
-            if (plan.Order is not null)
+            parameters.Add(plan.Order ?? string.Empty);
+            parameters.Add(plan.ShowDates ?? string.Empty);
+            parameters.Add(plan.HideWeekends ?? string.Empty);
+            while (parameters[parameters.Count - 1].Length == 0)
             {
-                parameters.Add(plan.Order);
-            }
-            if (plan.ShowDates is not null)
-            {
-                parameters.Add(plan.ShowDates);
-            }
-            if (plan.HideWeekends is not null)
-            {
-                parameters.Add(plan.HideWeekends);
+                parameters.RemoveAt(parameters.Count - 1);
             }
             return "=ART(" + string.Join(", ", parameters) + ")";
         }
