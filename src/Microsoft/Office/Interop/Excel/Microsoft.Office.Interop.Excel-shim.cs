@@ -108,8 +108,8 @@ namespace Microsoft.Office.Interop.Excel
 		[DispId(1950)]
 		int Hwnd { [DispId(1950)] get; }
 
-		[DispId(2701)]
-		dynamic HinstancePtr { [DispId(2701)] get; }
+		[DispId(2787)]
+		dynamic HinstancePtr { [DispId(2787)] get; }
 
 		[DispId(357)]
 		dynamic InputBox([In][MarshalAs(UnmanagedType.BStr)] string Prompt, [Optional][In][MarshalAs(UnmanagedType.Struct)] object Title, [Optional][In][MarshalAs(UnmanagedType.Struct)] object Default, [Optional][In][MarshalAs(UnmanagedType.Struct)] object Left, [Optional][In][MarshalAs(UnmanagedType.Struct)] object Top, [Optional][In][MarshalAs(UnmanagedType.Struct)] object HelpFile, [Optional][In][MarshalAs(UnmanagedType.Struct)] object HelpContextID, [Optional][In][MarshalAs(UnmanagedType.Struct)] object Type);
@@ -158,8 +158,8 @@ namespace Microsoft.Office.Interop.Excel
 		[DispId(494)]
 		Sheets Worksheets { [DispId(494)] get; }
 
-		[DispId(1176)]
-		dynamic CustomDocumentProperties { [DispId(1176)] get; }
+		[DispId(1177)]
+		dynamic CustomDocumentProperties { [DispId(1177)] get; }
 
 		[DispId(175)]
 		void SaveCopyAs([Optional][In][MarshalAs(UnmanagedType.Struct)] object Filename);
