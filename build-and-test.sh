@@ -5,7 +5,8 @@ cd "$(dirname "$0")"
 dotnet build DallaTec.sln -nologo -v q
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 set +e
-mono "$runner" tests/DallaTec.Tests/bin/Debug/net48/DallaTec.Tests.dll -noshadow -parallel none | tee /tmp/dallatec-tests.log
+# The tests start their own hosts, each with a fresh HOME; this one keeps in-process user data apart.
+HOME="$(mktemp -d)" mono "$runner" tests/DallaTec.Tests/bin/Debug/net48/DallaTec.Tests.dll -noshadow -parallel none | tee /tmp/dallatec-tests.log
 status=${PIPESTATUS[0]}
 set -e
 # The runner's summary, as one closing line: "N passed, N failed, N skipped".

@@ -112,7 +112,7 @@ namespace DallaTec
         public void OnOptimizeSheet(IRibbonControl control)
         {
             var result = FormulaOptimizer.OptimizeActiveSheet();
-            string message = result.Success
+            string message = string.IsNullOrEmpty(result.Error)
                 ? $"Sheet {result.OriginalSheetName} optimized into {result.NewSheetName}: {result.FormulasConsolidated} formulas consolidated in {result.BlocksOptimized} blocks."
                 : $"Optimize Sheet: {result.Error}";
             MessageBox.Show(message, "DallaTec", MessageBoxButtons.OK, result.Success ? MessageBoxIcon.Information : MessageBoxIcon.Error);

@@ -19,6 +19,7 @@ namespace ExcelDna.Integration
 
     public enum ExcelError
     {
+        ExcelErrorValue = 15,
         ExcelErrorNA = 42,
     }
 
@@ -172,13 +173,27 @@ namespace ExcelDna.Integration
             if (running.TryGetValue(key, out var task))
             {
                 if (!task.IsCompleted)
-                    return ExcelError.ExcelErrorNA;
+                    return NotReady();
                 running.TryRemove(key, out _);
                 return task.Status == TaskStatus.RanToCompletion ? task.Result : ExcelError.ExcelErrorNA;
             }
             running[key] = Task.Run(async () => (object)await taskSource(CancellationToken.None).ConfigureAwait(false));
+            return NotReady();
+        }
+
+        static int notReadyAnswers;
+
+        static object NotReady()
+        {
+            Interlocked.Increment(ref notReadyAnswers);
             return ExcelError.ExcelErrorNA;
         }
+
+        /// <summary>
+        /// For the host: how many not-yet-ready (#N/A) answers have been given so far; a cell whose
+        /// evaluation raised it is evaluated again once the tasks are done.
+        /// </summary>
+        public static int NotReadyAnswers => Volatile.Read(ref notReadyAnswers);
 
         static string Key(object parameters) =>
             parameters is Array array ? string.Join("|", array.Cast<object>().Select(Key)) : parameters?.ToString() ?? "";
