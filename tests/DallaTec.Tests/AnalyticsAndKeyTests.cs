@@ -1,0 +1,67 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using ExcelDna.Integration;
+using Xunit;
+
+namespace DallaTec.Tests
+{
+    /// <summary>
+    /// The usage-analytics upload and the key validation call, run in this process through the
+    /// add-in's own code against the stand-in service. The add-in reads its addresses once, so
+    /// the fixture points them at the service before anything touches the add-in's API.
+    /// </summary>
+    public class AnalyticsAndKeyTests : IClassFixture<AnalyticsAndKeyTests.AddInInProcess>
+    {
+        public sealed class AddInInProcess : IDisposable
+        {
+            public readonly DataService Service = new DataService();
+
+            public AddInInProcess()
+            {
+                Environment.SetEnvironmentVariable("DALLATEC_DATA_URL", Service.Url);
+                Environment.SetEnvironmentVariable("DALLATEC_AMPLITUDE_URL", Service.Url);
+                // The stand-in Excel's Application object, as the host hands it to the add-in.
+                var host = Assembly.LoadFrom(Repo.Path("stubs/ExcelHost/bin/Debug/net48/ExcelHost.exe"));
+                ExcelDnaUtil.Application = Activator.CreateInstance(host.GetType("ExcelHost.ExcelApplication"), IntPtr.Zero);
+                AddIn.userData = new UserData();
+            }
+
+            public void Dispose() => Service.Dispose();
+        }
+
+        readonly DataService service;
+
+        public AnalyticsAndKeyTests(AddInInProcess fixture) => service = fixture.Service;
+
+        static object Call(string function, params object[] arguments)
+        {
+            var type = typeof(AddIn).Assembly.GetType($"DallaTec.Functions.{function}function");
+            return type.GetMethod(function).Invoke(null, arguments);
+        }
+
+        [Fact]
+        public void TheTimersTickUploadsTheEventsThatTheFunctionsStored()
+        {
+            Call("ART", "BTC", "PRICE", ExcelMissing.Value, null, "Asc", false, false);
+            Call("ARTDUNE", "1000001");
+
+            Amplitude.TickTimer(null);
+
+            Assert.Contains($"batch: 2 events for user Trial_WindowsUser_{Environment.UserName}", service.Log);
+        }
+
+        [Fact]
+        public void TheLicenceRouteRefusesTheKeyAndAnEmptyKeyAsksNothing()
+        {
+            Assert.Equal(false, API.IsArtemisAPIkeyValid("a-key").Result);
+            Assert.Contains("key check: key in header: yes, in query: yes; answered valid=false", service.Log);
+
+            int requests = service.Log.Length;
+            Assert.Equal(false, API.IsArtemisAPIkeyValid("").Result);
+            Thread.Sleep(200);
+            Assert.Equal(requests, service.Log.Length);
+        }
+    }
+}
