@@ -99,7 +99,9 @@ namespace DallaTec.Utils
                 {
                     // update sync list with items needing refresh:
                     string key = rng.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, true, Type.Missing).ToLower();
-                    key = key.Replace("'", "");
+                    // Excel quotes a book and sheet name that needs it ('[book]my sheet'!$a$1)
+                    // and doubles an apostrophe inside it; the key drops that quoting.
+                    key = key.Replace("'!", "!").TrimStart('\'').Replace("''", "'");
                     Functions.FunctionsCommon.refreshList.Add(key);
 
                     // Create a union range which can be marked as dirty

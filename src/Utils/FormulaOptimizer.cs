@@ -753,8 +753,8 @@ namespace DallaTec.Utils
         }
 
         /// <summary>
-        /// Writes the resolved references into the start and end positions. "desc" is appended only
-        /// when no fifth argument exists, so an existing order argument is never overwritten.
+        /// Writes the resolved references into the start and end positions. "desc" goes into the
+        /// order position only when it is absent or blank, so an existing order is never overwritten.
         /// Formulas without the _xll. prefix that fail to match are returned unchanged.
         /// </summary>
         private static string ApplyResolvedDateOrder(string formula, DateOrder resolved)
@@ -776,6 +776,10 @@ namespace DallaTec.Utils
             if (resolved.Desc && parameters.Count < 5)
             {
                 parameters.Add("\"desc\"");
+            }
+            else if (resolved.Desc && parameters[4].Trim().Length == 0)
+            {
+                parameters[4] = "\"desc\"";
             }
 
             return "=ART(" + string.Join(", ", parameters) + ")";

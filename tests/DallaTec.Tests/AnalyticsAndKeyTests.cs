@@ -53,13 +53,13 @@ namespace DallaTec.Tests
         }
 
         [Fact]
-        public void TheLicenceRouteRefusesTheKeyAndAnEmptyKeyAsksNothing()
+        public async System.Threading.Tasks.Task TheLicenceRouteRefusesTheKeyAndAnEmptyKeyAsksNothing()
         {
-            Assert.Equal(false, API.IsArtemisAPIkeyValid("a-key").Result);
+            Assert.Equal(false, await API.IsArtemisAPIkeyValid("a-key"));
             Assert.Contains("key check: key in header: yes, in query: yes; answered valid=false", service.Log);
 
             int requests = service.Log.Length;
-            Assert.Equal(false, API.IsArtemisAPIkeyValid("").Result);
+            Assert.Equal(false, await API.IsArtemisAPIkeyValid(""));
             Thread.Sleep(200);
             Assert.Equal(requests, service.Log.Length);
         }

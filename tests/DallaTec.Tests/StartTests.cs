@@ -24,13 +24,14 @@ namespace DallaTec.Tests
                 Assert.Equal("symbols", cells["B2"].Value);
                 Assert.Equal("supported-breakdowns", cells["B13"].Value);
 
+                // The update check at start asks the static site for the version file.
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => service.Log.Contains("GET /sheets/versions/version.json"), 10000));
                 var ribbon = host.Run("ribbon");
                 Assert.Contains(ribbon, line => line.StartsWith("formulaBuilder\tFormula Builder\t"));
                 host.Send("quit");
             }
             string log = File.ReadAllText(logFile);
             Assert.Contains("functions registered: ARTBREAKDOWN, ARTDUNE, ARTFINANCIALS, ARTRANGE, ART, ARTINFO", log);
-            Assert.Contains("Check for updates on startup done", log);
             Assert.EndsWith("DallaTec closed." + System.Environment.NewLine, log.Replace("\r", "").Split('\n').Where(l => l.Length > 0).Last() + System.Environment.NewLine);
         }
         /// <summary>
