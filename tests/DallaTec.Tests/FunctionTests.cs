@@ -9,17 +9,11 @@ namespace DallaTec.Tests
     /// The six worksheet functions, entered in cells of the stand-in host and calculated against the
     /// stand-in data service; expected values are those of stubs/DataService/data.json.
     /// </summary>
-    public class FunctionTests : IClassFixture<FunctionTests.Service>
+    public class FunctionTests : IClassFixture<ServiceFixture>
     {
-        public sealed class Service : IDisposable
-        {
-            public readonly DataService Stand = new DataService();
-            public void Dispose() => Stand.Dispose();
-        }
-
         readonly DataService service;
 
-        public FunctionTests(Service fixture) => service = fixture.Stand;
+        public FunctionTests(ServiceFixture fixture) => service = fixture.Service;
 
         (string Formula, string Value) Cell(System.Collections.Generic.Dictionary<string, (string, string)> cells, string address)
             => cells.TryGetValue(address, out var cell) ? cell : ("", "");

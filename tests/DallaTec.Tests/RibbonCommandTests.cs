@@ -12,13 +12,6 @@ using Xunit;
 
 namespace DallaTec.Tests
 {
-    /// <summary>One data service for the whole class; each test starts its own host.</summary>
-    public sealed class ServiceFixture : IDisposable
-    {
-        public DataService Service { get; } = new DataService();
-        public void Dispose() => Service.Dispose();
-    }
-
     /// <summary>
     /// The ribbon's commands, each clicked in the stand-in host on a workbook made for it, then the
     /// rules they rest on: the optimizer's tiles and date order, the refresh keys, the Mac

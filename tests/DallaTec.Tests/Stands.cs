@@ -53,6 +53,13 @@ namespace DallaTec.Tests
         }
     }
 
+    /// <summary>One data service for a whole test class; each test starts its own host.</summary>
+    public sealed class ServiceFixture : IDisposable
+    {
+        public DataService Service { get; } = new DataService();
+        public void Dispose() => Service.Dispose();
+    }
+
     /// <summary>
     /// The stand-in Excel host with the add-in loaded, in a fresh home folder (its own registry
     /// and log), pointed at a data service. Send writes one command and returns its output up to
