@@ -5,13 +5,11 @@ namespace ExcelDna.Integration.CustomUI
     public interface IRibbonUI
     {
         void Invalidate();
-        void InvalidateControl(string ControlID);
     }
 
     public interface IRibbonControl
     {
         string Id { get; }
-        string Tag { get; }
     }
 
     public abstract class ExcelRibbon

@@ -106,8 +106,6 @@ namespace ExcelDna.Integration
                 functions[method.Name] = method;
         }
 
-        public static IEnumerable<string> RegisteredFunctions => functions.Keys;
-
         public static bool IsRegistered(string name) => functions.ContainsKey(name);
 
         /// <summary>
@@ -197,9 +195,6 @@ namespace ExcelDna.Integration
 
         static string Key(object parameters) =>
             parameters is Array array ? string.Join("|", array.Cast<object>().Select(Key)) : parameters?.ToString() ?? "";
-
-        /// <summary>For the host: whether a started task has not been collected yet.</summary>
-        public static bool HasPending => !running.IsEmpty;
 
         /// <summary>For the host: waits until every started task has finished, or the timeout.</summary>
         public static bool WaitAll(TimeSpan timeout)

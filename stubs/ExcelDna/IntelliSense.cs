@@ -1,13 +1,11 @@
 // Stand-in for ExcelDna.IntelliSense: the in-cell function tips are drawn by Excel's own windows,
-// which the stand-in host does not have, so Install and Uninstall only record the state.
+// which the stand-in host does not have, so Install and Uninstall do nothing.
 namespace ExcelDna.IntelliSense
 {
     public static class IntelliSenseServer
     {
-        public static bool IsInstalled { get; private set; }
+        public static void Install() { }
 
-        public static void Install() => IsInstalled = true;
-
-        public static void Uninstall() => IsInstalled = false;
+        public static void Uninstall() { }
     }
 }

@@ -17,7 +17,6 @@ namespace ExcelHost
             public ExcelRibbon Ribbon;
             public XElement Xml;
             public string Id { get; set; }
-            public string Tag { get; set; }
             public string Label;
             public bool Enabled;
         }
@@ -31,14 +30,12 @@ namespace ExcelHost
             Program.Print("ribbon invalidated");
         }
 
-        public void InvalidateControl(string ControlID) => Invalidate();
-
         /// <summary>Buttons (also those inside menus) and labels, in the XML's order.</summary>
         public void Load(IEnumerable<ExcelRibbon> ribbons)
         {
             foreach (var ribbon in ribbons)
                 foreach (var x in Loader.RibbonXml(ribbon).Descendants().Where(e => e.Name.LocalName == "button" || e.Name.LocalName == "labelControl"))
-                    controls.Add(new Control { Ribbon = ribbon, Xml = x, Id = (string)x.Attribute("id"), Tag = (string)x.Attribute("tag") });
+                    controls.Add(new Control { Ribbon = ribbon, Xml = x, Id = (string)x.Attribute("id") });
         }
 
         /// <summary>Reads the labels and enabled states again if the ribbon was invalidated (on the UI thread).</summary>
