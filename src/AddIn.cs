@@ -119,6 +119,7 @@ namespace DallaTec
             // The log line follows the await, so it always records the final response, which stays
             // empty when nothing came back.
             Log.Information("Check for updates on startup done: {response}", response);
+            excelWindowThatIsTheOwner.ReleaseHandle();
         }
     }
 }

@@ -129,8 +129,8 @@ namespace DallaTec
         }
 
         /// <summary>
-        /// Events are read from the cache but never removed here, so they are cleared only by their
-        /// expiry.
+        /// Events are taken out of the cache as they are read; one not uploaded by then is cleared
+        /// by its expiry.
         /// </summary>
         private static void UploadAmplitudeEvents()
         {
@@ -178,7 +178,10 @@ namespace DallaTec
             {
                 // Each cached value is a JSON string written by StoreAmplitudeEvent; one bad entry
                 // makes the whole read fail and return null.
-                var amplitudeEvents = cache.Select(kvp => JsonConvert.DeserializeObject<AmplitudeEvent>(kvp.Value.ToString()))?.ToList();
+                // The entries read are removed, so the next tick does not upload them again.
+                var entries = cache.ToList();
+                var amplitudeEvents = entries.Select(kvp => JsonConvert.DeserializeObject<AmplitudeEvent>(kvp.Value.ToString()))?.ToList();
+                entries.ForEach(kvp => cache.Remove(kvp.Key));
                 return amplitudeEvents;
             }
             catch (Exception ex)

@@ -880,8 +880,8 @@ namespace DallaTec
             }
 
             //if up-to-date, nothing to do unless triggered from user
-            long keyAssemblyAddInVersion = Convert.ToInt16(assemblyAddInVersion.Replace(".", ""));
-            if (Convert.ToInt16(latestVersion.AddinVersion.Replace(".", "")) <= keyAssemblyAddInVersion)
+            Version keyAssemblyAddInVersion = new Version(assemblyAddInVersion);
+            if (new Version(latestVersion.AddinVersion) <= keyAssemblyAddInVersion)
             {
                 result = "No updates available.";
                 return onStartup ? null : result;
@@ -1023,6 +1023,7 @@ namespace DallaTec
             }
             catch (Exception ex)
             {
+                File.Delete(assemblyPath);
                 File.Move(assemblyPath + ".old", assemblyPath);
 
                 result = "Could not write updated add-in: " + ex.Message;

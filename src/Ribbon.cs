@@ -133,6 +133,7 @@ namespace DallaTec
             {
                 FlexibleMessageBox.Show(owner, response, "DallaTec", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
+            owner.ReleaseHandle();
         }
     }
 }

@@ -129,7 +129,7 @@ namespace DallaTec.Functions
                                         // Every date, whether typed or parsed from text, is shown
                                         // in one format, e.g. 2024-03-05T14:07:09Z becomes
                                         // "3/5/2024 14:07:09".
-                                        resultToReturn[j, k] = dt.ToString("M/d/yyyy HH:mm:ss");
+                                        resultToReturn[j, k] = dt.ToString("M/d/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                                     }
                                     else
                                     {
@@ -138,7 +138,7 @@ namespace DallaTec.Functions
                                         DateTime? potentialDate = ParseStringForDate(d2.Value.ToString());
                                         if (potentialDate != null)
                                         {
-                                            resultToReturn[j, k] = potentialDate.Value.ToString("M/d/yyyy HH:mm:ss");
+                                            resultToReturn[j, k] = potentialDate.Value.ToString("M/d/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                                         }
                                         else
                                         {

@@ -212,8 +212,8 @@ namespace DallaTec.Functions
                                 if (showDates)
                                 {
                                     // One entry is added per symbol and metric pair, but the
-                                    // builders only use the first non-empty dates array. This
-                                    // assumes every series shares the same dates.
+                                    // builders only use the longest dates array. This assumes
+                                    // every series starts on the same dates.
                                     datesList.Add(datesInData);
                                 }
                             }
@@ -232,14 +232,13 @@ namespace DallaTec.Functions
                         return validationResponse.Value;
                     }
 
-                    // The grid is cached before the empty check below. A cached 1x1 empty grid is
-                    // therefore returned as is on a later hit, not as "No data".
                     FunctionsCommon.cache.Set(cacheKey, artResponse, cacheExpiration);
 
                     // A 1x1 grid whose only cell is null or empty is shown as "No data" instead of
-                    // a blank cell.
+                    // a blank cell, and cached as "No data" for the short expiry.
                     if (artResponse != null && artResponse.GetLength(0) == 1 && artResponse.GetLength(1) == 1 && string.IsNullOrEmpty(artResponse[0, 0]?.ToString()))
                     {
+                        FunctionsCommon.cache.Set(cacheKey, "No data", noDataExpiration);
                         return "No data";
                     }
 
@@ -499,13 +498,14 @@ namespace DallaTec.Functions
                 }
             }
 
+            // The longest dates array covers every row or column, since the grid is as long as
+            // the longest series.
             string[] datesJoined = null;
             foreach (var dates in datesList)
             {
-                if (dates is string[] arr && arr.Length > 0)
+                if (dates is string[] arr && arr.Length > (datesJoined?.Length ?? 0))
                 {
                     datesJoined = arr;
-                    break;
                 }
             }
 
@@ -533,7 +533,7 @@ namespace DallaTec.Functions
                 {
                     // Dates are shown as M/d/yyyy, e.g. "2024-03-05" becomes "3/5/2024". Text that
                     // cannot be parsed is copied unchanged.
-                    result[row, 0] = DateTime.ParseExact(dates[row], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("M/d/yyyy");
+                    result[row, 0] = DateTime.ParseExact(dates[row], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("M/d/yyyy", CultureInfo.InvariantCulture);
                 }
                 catch (Exception)
                 {
@@ -571,13 +571,14 @@ namespace DallaTec.Functions
                 }
             }
 
+            // The longest dates array covers every row or column, since the grid is as long as
+            // the longest series.
             string[] datesJoined = null;
             foreach (var dates in datesList)
             {
-                if (dates is string[] arr && arr.Length > 0)
+                if (dates is string[] arr && arr.Length > (datesJoined?.Length ?? 0))
                 {
                     datesJoined = arr;
-                    break;
                 }
             }
 
@@ -607,7 +608,7 @@ namespace DallaTec.Functions
                     {
                         try
                         {
-                            result[row, column] = DateTime.ParseExact(dates[column], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("M/d/yyyy");
+                            result[row, column] = DateTime.ParseExact(dates[column], "yyyy-MM-dd", CultureInfo.InvariantCulture).ToString("M/d/yyyy", CultureInfo.InvariantCulture);
                         }
                         catch (Exception)
                         {

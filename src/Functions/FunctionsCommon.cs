@@ -75,13 +75,16 @@ namespace DallaTec.Functions
         }
 
         /// <summary>
-        /// With no key the whole cache is disposed. With a key only that entry is removed, and a
-        /// key that isn't present is ignored.
+        /// With no key the whole cache is disposed, and the next use creates a new one. With a key
+        /// only that entry is removed, and a key that isn't present is ignored.
         /// </summary>
         public static void ClearMemoryCache(string cachedKey = null)
         {
             if (string.IsNullOrEmpty(cachedKey))
+            {
                 FunctionsCommon.cache?.Dispose();
+                FunctionsCommon.cache = null;
+            }
             else if (FunctionsCommon.cache != null && FunctionsCommon.cache.Contains(cachedKey))
                 FunctionsCommon.cache.Remove(cachedKey);
         }

@@ -44,12 +44,32 @@ namespace DallaTec.Tests
         [Fact]
         public void TheTimersTickUploadsTheEventsThatTheFunctionsStored()
         {
+            Amplitude.TickTimer(null);
+            Thread.Sleep(1500);   // past the timer's own first tick
             Call("ART", "BTC", "PRICE", ExcelMissing.Value, null, "Asc", false, false);
             Call("ARTDUNE", "1000001");
 
             Amplitude.TickTimer(null);
 
             Assert.Contains($"batch: 2 events for user Trial_WindowsUser_{Environment.UserName}", service.Log);
+            // An uploaded event is not sent again by the next tick.
+            Call("ARTDUNE", "1000001");
+            Amplitude.TickTimer(null);
+            Assert.Contains($"batch: 1 events for user Trial_WindowsUser_{Environment.UserName}", service.Log);
+        }
+
+        [Fact]
+        public void AfterTheWholeCacheIsClearedTheFunctionsCacheAgain()
+        {
+            // The first call starts the request; the second takes its answer; the third is cached.
+            for (int call = 0; call < 3; call++, ExcelAsyncUtil.WaitAll(TimeSpan.FromSeconds(10)))
+            {
+                Call("ART", "SOL", "MC", ExcelMissing.Value, null, "Asc", false, false);
+                if (call == 0)
+                    Functions.FunctionsCommon.ClearMemoryCache();   // as AutoClose does
+            }
+
+            Assert.Single(service.Log, l => l.StartsWith("GET /data/MC/?symbols=SOL"));
         }
 
         [Fact]

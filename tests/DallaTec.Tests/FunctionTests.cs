@@ -31,6 +31,9 @@ namespace DallaTec.Tests
                 "set C4 =ART(H1:H2,\"PRICE\",\"2024-01-01\",\"2024-01-02\",,TRUE)",
                 "set C8 =ART(\"BTC\",I1:I2)",
                 "set C10 =ART(\"ETH\",I1:I2,\"2024-01-01\",\"2024-01-02\")",
+                "set K1 AAPL", "set K2 BTC", "set L1 BTC",
+                "set A13 =ART(K1:K2,\"PRICE\",\"2024-01-05\",\"2024-01-08\",,TRUE)",
+                "set A17 =ART(K1:L1,\"PRICE\",\"2024-01-05\",\"2024-01-08\",,TRUE)",
                 "calc");
             var cells = host.Show();
 
@@ -50,6 +53,10 @@ namespace DallaTec.Tests
             // Several metrics: one value each; over dates, one row per metric.
             Assert.Equal(new[] { "36350.18", "711736524400" }, new[] { "C8", "C9" }.Select(a => cells[a].Value));
             Assert.Equal(new[] { "2358.6", "2322.02", "283385790000" }, new[] { "C10", "D10", "C11" }.Select(a => cells[a].Value));
+            // A first series shorter than the next (no equity prices at weekends): the dates cover
+            // the longest, in a row over symbols in a column and in a column beside a row of them.
+            Assert.Equal(new[] { "1/5/2024", "1/8/2024", "41995.78", "40570.68" }, new[] { "A13", "D13", "A15", "D15" }.Select(a => cells[a].Value));
+            Assert.Equal(new[] { "1/5/2024", "1/8/2024", "41995.78", "40570.68" }, new[] { "A17", "A20", "C17", "C20" }.Select(a => cells[a].Value));
         }
 
         [Fact]

@@ -155,14 +155,15 @@ namespace DallaTec.Tests
         }
 
         [Theory]
-        [InlineData(false)]
-        [InlineData(true)]
-        public void CheckForUpdatesAnswersFromTheServedVersionFile(bool newer)
+        [InlineData(false, 0)]
+        [InlineData(true, 0)]
+        [InlineData(true, 1)]   // a newer version with fewer digits
+        public void CheckForUpdatesAnswersFromTheServedVersionFile(bool newer, int minorStep)
         {
             var version = typeof(AddIn).Assembly.GetName().Version;
             var shipped = JObject.Parse(File.ReadAllText(Repo.Path("stubs/DataService/static/versions/version.json")));
             Assert.Equal(version.ToString(3), (string)shipped["AddinVersion"]);
-            string next = $"{version.Major}.{version.Minor}.{version.Build + 1}";
+            string next = minorStep == 0 ? $"{version.Major}.{version.Minor}.{version.Build + 1}" : $"{version.Major}.{version.Minor + minorStep}";
             Directory.CreateDirectory($"{dir}/versions");
             shipped["AddinVersion"] = next;
             File.WriteAllText($"{dir}/versions/version.json", shipped.ToString());
