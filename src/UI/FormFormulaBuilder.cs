@@ -171,13 +171,14 @@ namespace DallaTec.UI
                 {
                     this.supportedMetricCategories = this.GetMetricCategories(supportedMetricsResponse);
                     // Extension metrics come from the full list. They are kept only when their
-                    // BaseMetric equals the Value of an entry in supportedMetricList, and the
-                    // category is added only when that list is not empty.
+                    // BaseMetric equals the Value of an entry in this asset's supportedMetricList,
+                    // and the category is added, as a copy, only when that list is not empty.
                     MetricCategory extensionCategory = this.allMetricCategories.FirstOrDefault(category => category.Value == "EXTENSION");
+                    this.supportedMetricList = this.supportedMetricCategories.SelectMany(category => category.Metrics).ToList();
                     if (extensionCategory != null && supportedMetricList.Count > 0)
                     {
-                        extensionCategory.Metrics = extensionCategory.Metrics.Where(metric => supportedMetricList.Any(supportedMetric => supportedMetric.Value == metric.BaseMetric)).ToList();
-                        supportedMetricCategories.Add(extensionCategory);
+                        supportedMetricCategories.Add(new MetricCategory { Value = extensionCategory.Value, Label = extensionCategory.Label, Icon = extensionCategory.Icon,
+                            Metrics = extensionCategory.Metrics.Where(metric => supportedMetricList.Any(supportedMetric => supportedMetric.Value == metric.BaseMetric)).ToList() });
                     }
                     this.supportedMetricList = this.supportedMetricCategories.SelectMany(category => category.Metrics).ToList();
                     // Refilling the categories selects ALL, which in turn repopulates the metric
@@ -529,7 +530,10 @@ namespace DallaTec.UI
         {
             // Unticking the start date also unticks the end date. The three option panels follow
             // the start date's tick.
-            dateTimePickerEndDate.Checked = dateTimePickerDate.Checked;
+            if (!dateTimePickerDate.Checked)
+            {
+                dateTimePickerEndDate.Checked = false;
+            }
             this.panelSortOrder.Enabled = dateTimePickerDate.Checked;
             this.panelShowDates.Enabled = dateTimePickerDate.Checked;
             this.panelHideWeekends.Enabled = dateTimePickerDate.Checked;

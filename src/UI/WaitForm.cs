@@ -40,8 +40,8 @@ namespace DallaTec.UI
                 threadWait = new Thread(delegate () { Application.Run(pleaseWait); });
                 threadWait.Start();
                 // Invoke needs the window handle, which exists only after the new thread has
-                // created it. This short pause gives it time to do so.
-                Thread.Sleep(100);
+                // created it, so this waits until it has.
+                SpinWait.SpinUntil(() => pleaseWait.IsHandleCreated);
             }
             else
             {

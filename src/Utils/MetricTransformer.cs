@@ -116,7 +116,7 @@ namespace DallaTec.Utils
                     Label = value.label,
                     Description = value.description,
                     Source = value.source,
-                    Unit = UNIT_REPLACEMENTS.ContainsKey(value.unit) ? UNIT_REPLACEMENTS[value.unit] : value.unit,
+                    Unit = value.unit != null && UNIT_REPLACEMENTS.ContainsKey(value.unit) ? UNIT_REPLACEMENTS[value.unit] : value.unit,
                     Aggregation = Enum.TryParse<AggregationType>(value.aggregation_type, out var aggType) ? aggType : AggregationType.AVERAGE,
                     Categories = value.tags,
                     Cuts = value.cuts,

@@ -51,11 +51,13 @@ namespace DallaTec.Tests
 
             Amplitude.TickTimer(null);
 
-            Assert.Contains($"batch: 2 events for user Trial_WindowsUser_{Environment.UserName}", service.Log);
+            // The service's log arrives through its output, a moment after its answer.
+            Func<int, bool> logged = events => SpinWait.SpinUntil(() => service.Log.Contains($"batch: {events} events for user Trial_WindowsUser_{Environment.UserName}"), 5000);
+            Assert.True(logged(2));
             // An uploaded event is not sent again by the next tick.
             Call("ARTDUNE", "1000001");
             Amplitude.TickTimer(null);
-            Assert.Contains($"batch: 1 events for user Trial_WindowsUser_{Environment.UserName}", service.Log);
+            Assert.True(logged(1));
         }
 
         [Fact]

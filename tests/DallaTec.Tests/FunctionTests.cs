@@ -120,7 +120,7 @@ namespace DallaTec.Tests
             Assert.Equal(new[] { "Ethereum", "solana", "defi", "Decentralized Exchange", "5", "chain" }, Enumerable.Range(1, 6).Select(r => cells["F" + r].Value));
             Assert.Equal(new[] { "1", "20" }, new[] { "G1", "G2" }.Select(a => cells[a].Value));
             var metrics = cells.Where(c => c.Key.StartsWith("B") && int.Parse(c.Key.Substring(1)) > 30 && int.Parse(c.Key.Substring(1)) < 60).Select(c => c.Value.Value).ToList();
-            Assert.Equal(new[] { "dau", "fees", "mc", "price", "price_ma_7d", "revenue", "stablecoin_supply" }, metrics.Distinct().OrderBy(m => m));
+            Assert.Equal(new[] { "dau", "fees", "fees_ma_7d", "mc", "price", "price_ma_7d", "revenue", "stablecoin_supply" }, metrics.Distinct().OrderBy(m => m));
             var usdcMetrics = cells.Where(c => c.Key.StartsWith("B") && int.Parse(c.Key.Substring(1)) > 60).Select(c => c.Value.Value).ToList();
             Assert.Equal(new[] { "mc", "price", "stablecoin_supply" }, usdcMetrics.Distinct().OrderBy(m => m));
         }

@@ -78,6 +78,12 @@ namespace DallaTec.Tests
             var symbols = Data["symbols"].OrderBy(s => (string)s["symbol"], StringComparer.Ordinal).ToList();
             var first = Controls(host);
             Assert.Equal(((string)symbols[0]["symbol"], (string)symbols[0]["name"]), (first["comboBoxToken"], first["labelSymbolDescription"]));
+            // Extension metrics follow each asset's own metrics, from the first asset on.
+            foreach (var (token, metric) in new[] { ("btc", "price_ma_7d"), ("steth", "price_ma_7d"), ("btc", "fees_ma_7d") })
+            {
+                host.Run($"fill comboBoxToken {token}", $"fill comboBoxMetric {Data["metrics"][metric]["label"]}");
+                Assert.Contains($"=ART(\"{token}\", \"{metric}\", ", Controls(host)["textBoxLiveFormula"]);
+            }
             host.Run("press btnCancel");
 
             // The second opening answers its lists from the cache.
