@@ -205,8 +205,8 @@ namespace DallaTec.Utils
             Workbook wb = null;
             Application app = (Application)ExcelDnaUtil.Application;
             // Captured before the loop so the finally block can return the user to the sheet they
-            // were on.
-            Worksheet origWorksheet = app.ActiveSheet;
+            // were on, a chart sheet too.
+            dynamic origWorksheet = app.ActiveSheet;
             try
             {
                 wb = app.ActiveWorkbook;
@@ -219,8 +219,12 @@ namespace DallaTec.Utils
                 app.ScreenUpdating = false;
                 foreach (Worksheet worksheet in AllWorksheets(wb))
                 {
-                    // Switch to worksheet selection to prevent # CALC need more information
-                    worksheet.Activate();
+                    // Switch to worksheet selection to prevent # CALC need more information; a
+                    // hidden sheet cannot be activated and is refreshed where it is.
+                    if (worksheet.Visible == XlSheetVisibility.xlSheetVisible)
+                    {
+                        worksheet.Activate();
+                    }
 
                     RefreshRange(worksheet, null);
                 }

@@ -188,6 +188,8 @@ namespace DallaTec.Utils
 			}
 			catch (Exception ex)
 			{
+				// A template that failed to copy is not left open.
+				xlBook?.Close(SaveChanges: false);
 				Log.Error(ex, "InsertTemplate: fileId: {fileId}; url: {url}", fileId, url);
 				MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
@@ -219,7 +221,7 @@ namespace DallaTec.Utils
 				{
 					// formulaToInsert has the form "A1=FUNC(...)": the text before the first '='
 					// is the target address and the text after it becomes the formula.
-					string[] target = formulaToInsert.Split('=');
+					string[] target = formulaToInsert.Split(new[] { '=' }, 2);
 					formula = "=" + target[1];
 
 					rng = (xlApp.ActiveSheet as Worksheet).get_Range(target[0]);
@@ -343,7 +345,7 @@ namespace DallaTec.Utils
 		{
 			// The key is opened writable. Only the presence of the value name decides the result,
 			// not its data.
-			var subkeyPermissions = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\DallaTec", true);
+			using var subkeyPermissions = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\DallaTec", true);
 			if (subkeyPermissions != null)
 			{
 				return subkeyPermissions.GetValueNames().Contains("PerUserInstall");
@@ -420,12 +422,12 @@ namespace DallaTec.Utils
 		public static Range CallingRange()
 		{
 			ExcelReference caller = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
-			string cellAddress = (string)XlCall.Excel(XlCall.xlfAddress, 1 + caller.RowFirst, 1 + caller.ColumnFirst);
+			string cellAddress = (string)XlCall.Excel(XlCall.xlfAddress, 1 + caller.RowFirst, 1 + caller.ColumnFirst, 1, true, XlCall.Excel(XlCall.xlSheetNm, caller));
 
 			Application app = (Application)ExcelDnaUtil.Application;
-			// The address carries no sheet name, so it resolves against the active sheet of the
-			// active workbook.
-			return app.ActiveWorkbook.ActiveSheet.Range[cellAddress];
+			// The address carries the caller's book and sheet, so it resolves on the caller's sheet
+			// whichever sheet is active.
+			return ((dynamic)app).Range[cellAddress];
 		}
 
 		/// <summary>
@@ -516,6 +518,7 @@ namespace DallaTec.Utils
 		public static void ExportForJS()
 		{
 			var xlApp = (Application)ExcelDnaUtil.Application;
+			Workbook newWorkbook = null;
 
 			try
 			{
@@ -534,7 +537,7 @@ namespace DallaTec.Utils
 				// without a prompt. For example, "Book.xlsx" yields "Book_JS.xlsx" in the same
 				// folder.
 				thisWorkbook.SaveCopyAs(newFilePath);
-				var newWorkbook = xlApp.Workbooks.Open(newFilePath);
+				newWorkbook = xlApp.Workbooks.Open(newFilePath);
 
 				var waitMessage = $"Searching for Artemis formulas...";
 				int itemsCount = newWorkbook.Worksheets.Count;
@@ -572,6 +575,7 @@ namespace DallaTec.Utils
 
 				// Saving on close writes the replaced formulas into the copy.
 				newWorkbook.Close(SaveChanges: true);
+				newWorkbook = null;
 
 				WaitForm.CloseWaitForm();
 
@@ -585,6 +589,8 @@ namespace DallaTec.Utils
 			catch (Exception ex)
 			{
 				Log.Error(ex, "ExportForJS");
+				// A copy left half edited is closed without saving, so it does not stay open.
+				newWorkbook?.Close(SaveChanges: false);
 				MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 			finally

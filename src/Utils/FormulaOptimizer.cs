@@ -33,6 +33,12 @@ namespace DallaTec.Utils
                     return EmptyResult(success: false, error: "No active workbook");
                 }
 
+                // The settings are captured before any later return so that the finally block
+                // restores them as they were.
+                originalCalculation = xlApp.Calculation;
+                originalScreenUpdating = xlApp.ScreenUpdating;
+                originalDisplayAlerts = xlApp.DisplayAlerts;
+
                 sourceSheet = xlApp.ActiveSheet as Worksheet;
                 if (sourceSheet is null)
                 {
@@ -40,12 +46,7 @@ namespace DallaTec.Utils
                 }
 
                 string originalSheetName = sourceSheet.Name;
-                // The settings are captured before they are changed so that the finally block can
-                // restore them. Manual calculation stops every write from triggering a
-                // recalculation.
-                originalCalculation = xlApp.Calculation;
-                originalScreenUpdating = xlApp.ScreenUpdating;
-                originalDisplayAlerts = xlApp.DisplayAlerts;
+                // Manual calculation stops every write from triggering a recalculation.
                 xlApp.ScreenUpdating = false;
                 xlApp.DisplayAlerts = false;
                 xlApp.Calculation = XlCalculation.xlCalculationManual;

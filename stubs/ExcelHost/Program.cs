@@ -3,7 +3,7 @@
 // command a line from standard input and runs it on its UI thread, the main thread, which runs a
 // WinForms message loop with a real, hidden main window (Application.Hwnd).
 //
-// Commands: new · open PATH · sheet NAME · select A1[:C3] · set A1 TEXT · calc · show [A1:D20] ·
+// Commands: new · open PATH · sheet NAME · hide NAME · select A1[:C3] · set A1 TEXT · calc · show [A1:D20] ·
 // ribbon · click ID · save PATH · dialog · press NAME-or-TEXT · fill NAME VALUE · wait · quit.
 // The host prints "ready" once AutoOpen has run. Each command's output ends with one line: "ok",
 // "error: MESSAGE", or "dialog: TITLE: TEXT" when the command opened a modal dialog and is still
@@ -143,6 +143,7 @@ namespace ExcelHost
                 "new" => () => app.AddWorkbook(),
                 "open" => () => app.Workbooks.Open(argument),
                 "sheet" => () => (ActiveBook().Find(argument) ?? ActiveBook().AddSheet(null, ActiveBook().SheetList.Last(), argument)).Activate(),
+                "hide" => () => (ActiveBook().Find(argument) ?? throw new ArgumentException("no sheet " + argument)).Hidden = true,
                 "select" => () => ((ExcelRange)ActiveSheet().get_Range(argument)).Select(),
                 "set" => () => Set(argument),
                 "calc" => () => Calc.Recalculate(ActiveBook()),

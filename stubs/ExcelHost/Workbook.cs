@@ -172,8 +172,14 @@ namespace ExcelHost
             public XlRange this[object Cell1, object Cell2] => sheet.get_Range(Cell1, Cell2);
         }
 
+        /// <summary>A hidden sheet (the "hide" command) answers xlSheetHidden (0) and, as in Excel, cannot be activated.</summary>
+        internal bool Hidden;
+        public XlSheetVisibility Visible => Hidden ? 0 : XlSheetVisibility.xlSheetVisible;
+
         public void Activate()
         {
+            if (Hidden)
+                throw new COMException("Activate method of Worksheet class failed", unchecked((int)0x800A03EC));
             Book.Active = this;
             Book.Activate();
         }

@@ -39,7 +39,7 @@ namespace DallaTec.Tests
         {
             using var host = new Host(service);
             host.Run("new", "set A1 =ART(\"BTC\",\"PRICE\")", "set A2 =ART(\"ETH\",\"PRICE\")", "set C1 =ART(\"SOL\",\"PRICE\")",
-                "sheet Other", "set A1 =ART(\"BTC\",\"MC\")", "sheet Sheet1", "select A1:A2");
+                "sheet Other", "set A1 =ART(\"BTC\",\"MC\")", "sheet Sheet1", "hide Other", "select A1:A2");
             Assert.Equal(4, DataRequests(Mark(), () => host.Run("calc"), 4).Count);
             Assert.Equal(refetched.Select(r => "GET /data/" + r).OrderBy(r => r), DataRequests(Mark(), () => host.Run("click " + command, "calc"), refetched.Length));
         }

@@ -71,6 +71,12 @@ namespace Microsoft.Office.Interop.Excel
 		xlPasteSpecialOperationNone = -4142
 	}
 
+	[TypeIdentifier("00020813-0000-0000-c000-000000000046", "Microsoft.Office.Interop.Excel.XlSheetVisibility")]
+	public enum XlSheetVisibility
+	{
+		xlSheetVisible = -1
+	}
+
 	/// <summary>
 	/// Only the members that the add-in uses. The events are declared here rather than on a
 	/// separate AppEvents_Event interface, so handlers attach to the Application directly.
@@ -214,6 +220,9 @@ namespace Microsoft.Office.Interop.Excel
 
 		[DispId(304)]
 		void Activate();
+
+		[DispId(558)]
+		XlSheetVisibility Visible { [DispId(558)] get; }
 	}
 
 	/// <summary>
