@@ -3,8 +3,9 @@
 // command a line from standard input and runs it on its UI thread, the main thread, which runs a
 // WinForms message loop with a real, hidden main window (Application.Hwnd).
 //
-// Commands: new · open PATH · sheet NAME · hide NAME · select A1[:C3] · set A1 TEXT · calc · show [A1:D20] ·
-// ribbon · click ID · save PATH · dialog · press NAME-or-TEXT · fill NAME VALUE · wait · quit.
+// Commands: new · open PATH · sheet NAME · hide NAME · select A1[:C3] · set A1 TEXT · calc ·
+// show [A1:D20] · ribbon · click ID · save PATH · dialog · press NAME-or-TEXT · fill NAME VALUE ·
+// wait · quit.
 // The host prints "ready" once AutoOpen has run. Each command's output ends with one line: "ok",
 // "error: MESSAGE", or "dialog: TITLE: TEXT" when the command opened a modal dialog and is still
 // running (dialog/press/fill act on it; wait waits for the command once the dialog is closed).
