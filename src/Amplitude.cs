@@ -41,8 +41,7 @@ namespace DallaTec
                 {
                     if (symbol is Array)
                     {
-                        var symbols = (symbol as System.Collections.IEnumerable)!.Cast<object>().Select(x => x.ToString().ToUpper()).ToArray();
-                        eventProperties.symbols = symbols;
+                        eventProperties.symbols = (symbol as System.Collections.IEnumerable)!.Cast<object>().Select(x => x.ToString().ToUpper()).ToArray();
                     }
                     else
                     {
@@ -55,8 +54,7 @@ namespace DallaTec
                 {
                     if (metric is Array)
                     {
-                        var metrics = (metric as System.Collections.IEnumerable)!.Cast<object>().Select(x => x.ToString().ToUpper()).ToArray();
-                        eventProperties.metrics = metrics;
+                        eventProperties.metrics = (metric as System.Collections.IEnumerable)!.Cast<object>().Select(x => x.ToString().ToUpper()).ToArray();
                     }
                     else
                     {

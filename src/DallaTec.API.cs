@@ -78,7 +78,7 @@ namespace DallaTec
             int ExcelBitness = ExcelUtils.GetExcelBitness();
             var os = Environment.OSVersion;
 
-            httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"Addin version: {assemblyVersion.ToString()}; ");
+            httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"Addin version: {assemblyVersion}; ");
             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"Excel version: {excelVersion.ToString()}; ");
             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"Excel bitness: {ExcelBitness.ToString()}; ");
             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", $"Windows version: {os.VersionString}"); ;
@@ -132,7 +132,7 @@ namespace DallaTec
           HttpResponseMessage response = null;
           try
           {
-              response = t.Result as HttpResponseMessage;
+              response = t.Result;
               if (response.StatusCode == (HttpStatusCode)429)
               {
                   return Task.FromResult(new ValidationResponse() { Value = TOO_MANY_REQUESTS_MESSAGE, Valid = false});
@@ -468,8 +468,8 @@ namespace DallaTec
         }
         private static string BuildAllMetricsUrl()
         {
-            var paramSearchPath = $"{BASE_PATH_SVC}{ALL_METRICS_PATH}?assetClass=crypto";
-            var uriBuilder = new UriBuilder(paramSearchPath);
+            var baseUrl = $"{BASE_PATH_SVC}{ALL_METRICS_PATH}?assetClass=crypto";
+            var uriBuilder = new UriBuilder(baseUrl);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             uriBuilder.Query = query.ToString();
             return uriBuilder.Uri.AbsoluteUri;
@@ -501,8 +501,8 @@ namespace DallaTec
         }
         private static string BuildSupportedMetricsUrl(string symbol)
         {
-            var paramSearchPath = $"{BASE_PATH_SVC}{SUPPORTED_METRICS_PATH}";
-            var uriBuilder = new UriBuilder(paramSearchPath);
+            var baseUrl = $"{BASE_PATH_SVC}{SUPPORTED_METRICS_PATH}";
+            var uriBuilder = new UriBuilder(baseUrl);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["symbol"] = symbol;
             uriBuilder.Query = query.ToString();
@@ -583,8 +583,8 @@ namespace DallaTec
         }
         private static string BuildSymbolInfoUrl(string symbol)
         {
-            var paramSearchPath = $"{BASE_PATH_SVC}{SYMBOL_INFO_PATH}";
-            var uriBuilder = new UriBuilder(paramSearchPath);
+            var baseUrl = $"{BASE_PATH_SVC}{SYMBOL_INFO_PATH}";
+            var uriBuilder = new UriBuilder(baseUrl);
             var query = HttpUtility.ParseQueryString(uriBuilder.Query);
             query["searchKey"] = symbol;
             uriBuilder.Query = query.ToString();
@@ -793,14 +793,14 @@ namespace DallaTec
             return $"{STATIC_BASE_PATH}{STATIC_TEMPLATES_PATH}";
         }
 
-        public static bool AmplitudeBatchEventUpload(List<AmplitudeEvent> amplitudeEvents, string trackingEmailAddress)
+        public static bool AmplitudeBatchEventUpload(List<AmplitudeEvent> amplitudeEvents, string userId)
         {
             try
             {
                 var body = new AmplitudePayload() { events = amplitudeEvents };
                 foreach (var item in body.events)
                 {
-                    item.user_id = trackingEmailAddress;
+                    item.user_id = userId;
                     item.event_properties.plugin_type = "Excel VSTO";
                 }
                 
@@ -814,10 +814,9 @@ namespace DallaTec
 
                 using (HttpClient client = new HttpClient())
                 {
-                    var responseTask = client.PostAsync(
+                    var response = client.PostAsync(
                         url,
-                        content).GetAwaiter();
-                    var response = responseTask.GetResult();
+                        content).GetAwaiter().GetResult();
                     if (!response.IsSuccessStatusCode)
                     {
                         var responseContent = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -880,8 +879,8 @@ namespace DallaTec
             }
 
             //if up-to-date, nothing to do unless triggered from user
-            Version keyAssemblyAddInVersion = new Version(assemblyAddInVersion);
-            if (new Version(latestVersion.AddinVersion) <= keyAssemblyAddInVersion)
+            Version currentAddInVersion = new Version(assemblyAddInVersion);
+            if (new Version(latestVersion.AddinVersion) <= currentAddInVersion)
             {
                 result = "No updates available.";
                 return onStartup ? null : result;
