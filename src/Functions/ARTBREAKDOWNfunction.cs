@@ -30,7 +30,7 @@ namespace DallaTec.Functions {
             object validationError = ValidateParameters(symbol, metric, sortOrder, dateStart, dateEnd);
             if (validationError != null) return validationError;
 
-            Amplitude.AddAmplitudeEvent("ART/ARTRANGE calls", symbol, metric,
+            Amplitude.AddAmplitudeEvent(FunctionsCommon.AMPLITUDE_EVENT_TYPE_ART_ARTRANGE, symbol, metric,
                 dateStart?.ToString("yyyy-MM-dd"), dateEnd?.ToString("yyyy-MM-dd"), sortOrder);
 
             // The key is built only after validation, so invalid input is never cached. It
@@ -48,7 +48,7 @@ namespace DallaTec.Functions {
 
             // A full table is cached for a year. Errors and missing data expire after 5 minutes so
             // that they get refetched.
-            DateTime dailyExpirationTime = DateTime.Now.AddYears(1);
+            DateTime fullTableExpirationTime = DateTime.Now.AddYears(1);
             DateTime missingDataExpirationTime = DateTime.Now.AddMinutes(5);
 
             if (webResult is ValidationResponse validationResponse)
@@ -105,7 +105,7 @@ namespace DallaTec.Functions {
                 var matrix = new System.Collections.Generic.Dictionary<string, Dictionary<string, double?>>();
                 // This set is the union of dates across all parts, so a part that lacks a date
                 // shows a blank cell and no row is dropped.
-                var allDatesInOrder = new System.Collections.Generic.HashSet<string>();
+                var allDates = new System.Collections.Generic.HashSet<string>();
 
                 foreach (string symKey in symbolKeys)
                 {
@@ -125,7 +125,7 @@ namespace DallaTec.Functions {
                             double? entryVal = entry["val"]?.ToObject<double?>();
                             if (entryDate != null)
                             {
-                                allDatesInOrder.Add(entryDate);
+                                allDates.Add(entryDate);
                                 // If a date repeats within a part, the later entry overwrites the
                                 // earlier one. A null or missing "val" is stored as null and turns
                                 // into "" in the output.
@@ -135,9 +135,9 @@ namespace DallaTec.Functions {
                     }
                 }
 
-                if (allDatesInOrder.Count == 0) return "No data";
+                if (allDates.Count == 0) return "No data";
 
-                var sortedDates = allDatesInOrder.OrderBy(d => d).ToList();
+                var sortedDates = allDates.OrderBy(d => d).ToList();
                 // Dates are sorted as strings, so the chronological order holds only while the API
                 // returns them as fixed-width "yyyy-MM-dd"-style text. Any value other than "DESC"
                 // (in any case, after trimming) keeps ascending order.
@@ -154,7 +154,7 @@ namespace DallaTec.Functions {
                 {
                     var dataRow = new System.Collections.Generic.List<object>();
                     if (showDates)
-                        dataRow.Add(FormatDateToUTC(dateKey));
+                        dataRow.Add(FormatDate(dateKey));
                     foreach (string symKey in symbolKeys)
                     {
                         double? cellValue = null;
@@ -166,7 +166,7 @@ namespace DallaTec.Functions {
                 }
 
                 object[,] outputArray = To2DArray(outputRows);
-                FunctionsCommon.cache.Set(cacheKey, outputArray, dailyExpirationTime);
+                FunctionsCommon.cache.Set(cacheKey, outputArray, fullTableExpirationTime);
                 return outputArray;
             }
 
@@ -204,7 +204,7 @@ namespace DallaTec.Functions {
     /// <summary>
     /// TryParse uses the current culture. Unparseable text is passed through unchanged.
     /// </summary>
-    private static string FormatDateToUTC(string date) {
+    private static string FormatDate(string date) {
       return DateTime.TryParse(date, out DateTime parsedDate)
           ? parsedDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture)
           : date;

@@ -90,9 +90,9 @@ namespace DallaTec.Functions
                         }
 
                         var colHeaders = new List<string>();
-                        foreach (var row in deserializedClass.data[0])
+                        foreach (var field in deserializedClass.data[0])
                         {
-                            colHeaders.Add(row.Key);
+                            colHeaders.Add(field.Key);
                         }
                         // One header row plus one row per record; column count comes from the
                         // first record's keys only, so a later record with more fields would index
@@ -107,15 +107,15 @@ namespace DallaTec.Functions
                         // Values are placed by position within each record, not matched by key, so
                         // every record is assumed to list its fields in the same order as the
                         // first.
-                        foreach (ExpandoObject d in deserializedClass.data)
+                        foreach (ExpandoObject record in deserializedClass.data)
                         {
                             // Row index starts at 1 because row 0 holds the headers.
                             j++;
                             int k = -1;
-                            foreach (var d2 in d)
+                            foreach (var field in record)
                             {
                                 k++;
-                                if (d2.Value == null)
+                                if (field.Value == null)
                                 {
                                     // Null values become empty strings so the cell shows blank
                                     // rather than zero or an error.
@@ -123,9 +123,9 @@ namespace DallaTec.Functions
                                 }
                                 else
                                 {
-                                    if (d2.Value is DateTime)
+                                    if (field.Value is DateTime)
                                     {
-                                        DateTime dt = (DateTime)d2.Value;
+                                        DateTime dt = (DateTime)field.Value;
                                         // Every date, whether typed or parsed from text, is shown
                                         // in one format, e.g. 2024-03-05T14:07:09Z becomes
                                         // "3/5/2024 14:07:09".
@@ -135,14 +135,14 @@ namespace DallaTec.Functions
                                     {
                                         // Strings are also checked, since dates that arrive as
                                         // text would otherwise be shown as raw text.
-                                        DateTime? potentialDate = ParseStringForDate(d2.Value.ToString());
+                                        DateTime? potentialDate = ParseStringForDate(field.Value.ToString());
                                         if (potentialDate != null)
                                         {
                                             resultToReturn[j, k] = potentialDate.Value.ToString("M/d/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                                         }
                                         else
                                         {
-                                            resultToReturn[j, k] = d2.Value;
+                                            resultToReturn[j, k] = field.Value;
                                         }
                                     }
                                 }

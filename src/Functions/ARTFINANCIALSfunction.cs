@@ -76,9 +76,9 @@ namespace DallaTec.Functions
             {
                 // Validate inputs
                 string tickerParam = ticker?.ToString()?.Trim() ?? string.Empty;
-                string statementParam = statement?.ToString()?.Trim()?.ToUpper() ?? "ALL";
-                string periodParam = period?.ToString()?.Trim()?.ToUpper() ?? "QUARTERLY";
-                string orderParam = order?.ToString()?.Trim()?.ToUpper() ?? "ASC";
+                string statementParam = statement?.Trim()?.ToUpper() ?? "ALL";
+                string periodParam = period?.Trim()?.ToUpper() ?? "QUARTERLY";
+                string orderParam = order?.Trim()?.ToUpper() ?? "ASC";
 
                 string validationError = ValidateParameters(tickerParam, statementParam, periodParam, orderParam);
                 if (validationError != null)
@@ -346,7 +346,7 @@ namespace DallaTec.Functions
             // The shared cache is created lazily by whichever caller reaches it first.
             if (FunctionsCommon.cache == null)
             {
-                FunctionsCommon.cache = ExcelUtils.InitMemoryCache("ARTEMISCACHE");
+                FunctionsCommon.cache = ExcelUtils.InitMemoryCache(FunctionsCommon.MEMORYCACHENAME);
             }
 
             return FunctionsCommon.cache[cacheKey] as List<FinancialMetricItem>;
@@ -356,7 +356,7 @@ namespace DallaTec.Functions
         {
             if (FunctionsCommon.cache == null)
             {
-                FunctionsCommon.cache = ExcelUtils.InitMemoryCache("ARTEMISCACHE");
+                FunctionsCommon.cache = ExcelUtils.InitMemoryCache(FunctionsCommon.MEMORYCACHENAME);
             }
 
             // This sets an absolute expiry five minutes after the value is stored. Reads do not

@@ -494,7 +494,7 @@ namespace DallaTec.Functions
                 // and DAI. An empty param4 gives one empty entry, which matches no symbol.
                 IList<string> excludedSymbolsList = param4 != null
                     ? param4.Split(',').Select(s => s.Trim().ToUpper()).ToList()
-                    : (IList<string>)null;
+                    : null;
 
                 if (param3) {
                     filteredSymbols = (reverseFilter ? filteredSymbols.Where(symbol => categoryFilters.Contains(symbol.category)) : filteredSymbols.Where(symbol => !categoryFilters.Contains(symbol.category))).ToList();

@@ -52,7 +52,7 @@ namespace DallaTec.Functions
 
                 // Sending an event to Amplitude
                 Amplitude.AddAmplitudeEvent(
-                    "ART/ARTRANGE calls",
+                    FunctionsCommon.AMPLITUDE_EVENT_TYPE_ART_ARTRANGE,
                     symbol,
                     metric,
                     dateStart?.ToString("yyyy-MM-dd"),
@@ -122,18 +122,18 @@ namespace DallaTec.Functions
                         // Getting the data for the API, we have to iterate twice because the results could have a different order
                         foreach (string item in symbolsMetricsLists.metrics)
                         {
-                            foreach (var metricAndArtemisIdItem in symbolsAndArtemisIdList)
+                            foreach (var symbolAndArtemisIdItem in symbolsAndArtemisIdList)
                             {
                                 dynamic symbolReceived = null;
                                 string symbolStringValue = string.Empty;
                                 string metricStringValue = item;
-                                if (!string.IsNullOrEmpty(metricAndArtemisIdItem.Symbol))
+                                if (!string.IsNullOrEmpty(symbolAndArtemisIdItem.Symbol))
                                 {
                                     // The response keys symbols in lower case, so the lookup has
                                     // to use the lowered symbol. The lowered form is also what is
                                     // stored in ValuesSymbolMetric, and matching there is
                                     // case-insensitive.
-                                    symbolStringValue = metricAndArtemisIdItem.Symbol!.ToLower();
+                                    symbolStringValue = symbolAndArtemisIdItem.Symbol!.ToLower();
                                     symbolReceived = jsonResponse.data.symbols[symbolStringValue][metricStringValue];
                                 }
 
@@ -183,14 +183,12 @@ namespace DallaTec.Functions
                                         // "2024-02-01". Ascending order keeps the order the
                                         // service sent.
                                         data = completeDataArray.OrderByDescending(x => x.date).Select(x => x.val).ToArray();
-                                        string[] localDatesInData = completeDataArray.OrderByDescending(x => x.date).Select(x => x.date).ToArray();
-                                        datesInData = localDatesInData;
+                                        datesInData = completeDataArray.OrderByDescending(x => x.date).Select(x => x.date).ToArray();
                                     }
                                     else
                                     {
                                         data = completeDataArray.Select(x => x.val).ToArray();
-                                        string[] localDatesInData = completeDataArray.Select(x => x.date).ToArray();
-                                        datesInData = localDatesInData;
+                                        datesInData = completeDataArray.Select(x => x.date).ToArray();
                                     }
                                 }
                                 else
@@ -500,18 +498,18 @@ namespace DallaTec.Functions
 
             // The longest dates array covers every row or column, since the grid is as long as
             // the longest series.
-            string[] datesJoined = null;
+            string[] longestDates = null;
             foreach (var dates in datesList)
             {
-                if (dates is string[] arr && arr.Length > (datesJoined?.Length ?? 0))
+                if (dates is string[] arr && arr.Length > (longestDates?.Length ?? 0))
                 {
-                    datesJoined = arr;
+                    longestDates = arr;
                 }
             }
 
-            if (datesJoined != null)
+            if (longestDates != null)
             {
-                result = AddDatesColumn(result, datesJoined);
+                result = AddDatesColumn(result, longestDates);
             }
 
             return result;
@@ -573,18 +571,18 @@ namespace DallaTec.Functions
 
             // The longest dates array covers every row or column, since the grid is as long as
             // the longest series.
-            string[] datesJoined = null;
+            string[] longestDates = null;
             foreach (var dates in datesList)
             {
-                if (dates is string[] arr && arr.Length > (datesJoined?.Length ?? 0))
+                if (dates is string[] arr && arr.Length > (longestDates?.Length ?? 0))
                 {
-                    datesJoined = arr;
+                    longestDates = arr;
                 }
             }
 
-            if (datesJoined != null)
+            if (longestDates != null)
             {
-                result = AddDatesRow(result, datesJoined);
+                result = AddDatesRow(result, longestDates);
             }
 
             return result;

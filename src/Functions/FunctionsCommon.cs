@@ -60,7 +60,7 @@ namespace DallaTec.Functions
         /// </summary>
         public static string CallingCellReference()
         {
-            ExcelReference cr = (ExcelReference)XlCall.Excel(XlCall.xlfCaller, Array.Empty<object>());
+            ExcelReference cr = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
             // ExcelReference rows and columns count from zero and xlfAddress counts from one, so
             // row 0, column 1 becomes $B$1.
             string cellAddress = (string)XlCall.Excel(XlCall.xlfAddress,
