@@ -59,8 +59,7 @@ namespace DallaTec.UI
             {
                 // The cache is static, so it outlives this form and is shared by every later
                 // instance. Only the first constructor creates it.
-                var temporalCache = ExcelUtils.InitMemoryCache(FormFormulaBuilder.MEMORYCACHENAME);
-                FormFormulaBuilder.cache = temporalCache;
+                FormFormulaBuilder.cache = ExcelUtils.InitMemoryCache(FormFormulaBuilder.MEMORYCACHENAME);
             }
         }
 
@@ -71,33 +70,33 @@ namespace DallaTec.UI
         {
             //Get from metrics from cache
             var cacheKey = "FBlists";
-            ValidationResponse fBlists;
+            ValidationResponse listsResponse;
             // The expiry is absolute, one day after the fetch, not after the last read. Only the
             // unwrapped FBlists is stored. A cache hit is wrapped back into a valid
             // ValidationResponse so the parsing below handles both paths alike.
             var cacheExpiration = DateTime.Now.AddDays(1); // Cache expiration time
             //If cache is not empty, read from cache
-            if (cache[cacheKey] is FBlists cachedTable)
+            if (cache[cacheKey] is FBlists cachedLists)
             {
                 // Use the cached data
-                fBlists = new ValidationResponse() { Value = cachedTable, Valid = true };
+                listsResponse = new ValidationResponse() { Value = cachedLists, Valid = true };
             }
             else
             {
                 //Get categories from API and map them to our MetricCategories Object
-                fBlists = API.GetLists();
+                listsResponse = API.GetLists();
                 // A failed fetch is not cached, so the next call asks the server again. Returning
                 // here also skips loading the metrics.
-                if (!fBlists.Valid)
+                if (!listsResponse.Valid)
                 {
-                    MessageBox.Show(string.Format("Error fetching from server: {0}", fBlists.Value));
+                    MessageBox.Show(string.Format("Error fetching from server: {0}", listsResponse.Value));
                     return;
                 }
-                cache.Set(cacheKey, fBlists.Value, cacheExpiration);
+                cache.Set(cacheKey, listsResponse.Value, cacheExpiration);
             }
 
             //Proceed to parse lists object
-            if (fBlists.Value is FBlists lists && lists.data != null)
+            if (listsResponse.Value is FBlists lists && lists.data != null)
             {
                 // Symbols shorter than two characters, or holding anything outside printable ASCII
                 // (codes 32 to 126), are dropped. Duplicates keep their first occurrence. The 1000
@@ -125,20 +124,20 @@ namespace DallaTec.UI
             ValidationResponse getMetricListResponse = null;
             var cacheExpiration = DateTime.Now.AddDays(1); // Cache expiration time
             //If cache is not empty, read from cache
-            if (cache[cacheKey] is MetricData cachedTable)
+            if (cache[cacheKey] is MetricData cachedMetrics)
             {
                 // Use the cached data
-                getMetricListResponse = new ValidationResponse() { Value = cachedTable, Valid = true };
+                getMetricListResponse = new ValidationResponse() { Value = cachedMetrics, Valid = true };
             }
             else
             {
                 //Get categories from API and map them to our MetricCategories Object
-                var supportedMetricsResponse = API.GetAllMetrics();
-                if (supportedMetricsResponse != null)
+                var allMetricsResponse = API.GetAllMetrics();
+                if (allMetricsResponse != null)
                 {
-                    if (supportedMetricsResponse.Valid)
+                    if (allMetricsResponse.Valid)
                     {
-                        getMetricListResponse = supportedMetricsResponse;
+                        getMetricListResponse = allMetricsResponse;
                     }
                     else
                     {
@@ -584,8 +583,7 @@ namespace DallaTec.UI
             }
             if (radioButtonIdentToken.Checked)
             {
-                string tokenText = this.comboBoxToken.SelectedValue?.ToString();
-                tokenValue = string.Format("\"{0}\"", tokenText);
+                tokenValue = string.Format("\"{0}\"", this.comboBoxToken.SelectedValue?.ToString());
             }
             if (radioButtonCellMetric.Checked)
             {
@@ -600,8 +598,7 @@ namespace DallaTec.UI
                 {
                     return;
                 }
-                string metricValueStr = selectedMetric.Value;
-                metricValue = string.Format("\"{0}\"", metricValueStr);
+                metricValue = string.Format("\"{0}\"", selectedMetric.Value);
             }
             if (radioButtonCellDate.Checked)
             {

@@ -26,7 +26,7 @@ namespace DallaTec.Utils
                 // A null selection means the whole used range of the sheet.
                 usedRange = (selectedRange == null) ? worksheet.UsedRange : selectedRange;
             }
-            catch (System.Runtime.InteropServices.COMException ex) when (ex.HResult == -2146827284)  // https://www.bing.com/search?q=error%20-2146827284%20%22unable%20to%20get%20the%20SpecialCells%20property%20of%20the%20Range%20class%22
+            catch (System.Runtime.InteropServices.COMException ex) when (ex.HResult == ExcelException.UNSPECIFIED_1)
             {
                 usedRange = null;
             }
@@ -121,7 +121,7 @@ namespace DallaTec.Utils
                     unionRange.Dirty();
                 }
             }
-            catch (Exception ex) when (ex.HResult == -2146827284)  // catch interop exception: "Unable to get the SpecialCells property of the Range class"
+            catch (Exception ex) when (ex.HResult == ExcelException.UNSPECIFIED_1)  // catch interop exception: "Unable to get the SpecialCells property of the Range class"
             {
                 string wsName;
                 if (selectedRange != null)

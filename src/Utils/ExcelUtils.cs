@@ -301,7 +301,7 @@ namespace DallaTec.Utils
 				// Strings must match yyyy-MM-dd exactly and are returned unchanged.
 				if (date is string)
 				{
-					if (DateTime.TryParseExact(date.ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
+					if (DateTime.TryParseExact(date.ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
 					{
 						value = date.ToString();
 					}
@@ -314,7 +314,7 @@ namespace DallaTec.Utils
 						};
 					}
 				}
-				else if (int.TryParse(value, out int Result))
+				else if (int.TryParse(value, out _))
 				{
 					value = DateTime.FromOADate(Convert.ToDouble(date)).ToString("yyyy-MM-dd");
 				}
@@ -410,9 +410,7 @@ namespace DallaTec.Utils
 			ExcelReference caller = (ExcelReference)XlCall.Excel(XlCall.xlfCaller);
 			// xlfCaller gives zero-based indices while ADDRESS takes 1-based row and column. The
 			// result is absolute A1 text for the caller's first cell.
-			string cellAddress = (string)XlCall.Excel(XlCall.xlfAddress, 1 + caller.RowFirst, 1 + caller.ColumnFirst);
-
-			return cellAddress;
+			return (string)XlCall.Excel(XlCall.xlfAddress, 1 + caller.RowFirst, 1 + caller.ColumnFirst);
 		}
 
 		/// <summary>
