@@ -246,8 +246,7 @@ namespace DallaTec.Utils
             {
                 return false;
             }
-            string trimmed = formula.Trim();
-            return Regex.IsMatch(trimmed, @"^=\s*(?:_xll\.)?ART\s*\(", RegexOptions.IgnoreCase);
+            return Regex.IsMatch(formula.Trim(), @"^=\s*(?:_xll\.)?ART\s*\(", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
@@ -306,12 +305,12 @@ namespace DallaTec.Utils
             Worksheet targetSheet = workbook.Worksheets.Add(Type.Missing, sourceSheet, Type.Missing, Type.Missing) as Worksheet;
             targetSheet.Name = newSheetName;
 
-            HashSet<string> consolidatedAnchors = new HashSet<string>();
+            HashSet<string> consolidatedCells = new HashSet<string>();
             foreach (ContiguousBlock block in blocks)
             {
                 foreach (ArtFormulaCell cell in block.Cells)
                 {
-                    consolidatedAnchors.Add(CellKey(cell.Row, cell.Col));
+                    consolidatedCells.Add(CellKey(cell.Row, cell.Col));
                 }
             }
 
@@ -328,22 +327,22 @@ namespace DallaTec.Utils
             dynamic calculatedValues = sourceRange.Value2;
             object[,] normalizedCalculatedValues = ToTwoDimensionalArray(calculatedValues, rowCount, colCount);
 
-            object[,] cleared = new object[rowCount, colCount];
+            object[,] targetContents = new object[rowCount, colCount];
             List<LiveFormula> liveFormulas = new List<LiveFormula>();
             for (int r = 1; r <= rowCount; r++)
             {
                 for (int c = 1; c <= colCount; c++)
                 {
-                    int rabsolute = startRow + r - 1;
-                    int cabsolute = startCol + c - 1;
+                    int sheetRow = startRow + r - 1;
+                    int sheetCol = startCol + c - 1;
                     object raw = normalizedFormulas[r, c];
 
                     // Every cell of a consolidated block is blanked here, and ApplyOptimizations
                     // later writes the anchor. The membership check must come before the formula
                     // check, or these ART cells would be re-added as live formulas.
-                    if (consolidatedAnchors.Contains(CellKey(rabsolute, cabsolute)))
+                    if (consolidatedCells.Contains(CellKey(sheetRow, sheetCol)))
                     {
-                            cleared[r - 1, c - 1] = string.Empty;
+                            targetContents[r - 1, c - 1] = string.Empty;
                     }
                     else if (raw is string formula && formula.StartsWith("="))
                     {
@@ -352,34 +351,34 @@ namespace DallaTec.Utils
                         // neighbouring cells still being filled.
                         if (IsArtemisArrayFormula(formula))
                         {
-                            cleared[r - 1, c - 1] = string.Empty;
+                            targetContents[r - 1, c - 1] = string.Empty;
                             liveFormulas.Add(new LiveFormula
                             {
-                                Row = rabsolute,
-                                Col = cabsolute,
+                                Row = sheetRow,
+                                Col = sheetCol,
                                 Formula = formula
                             });
                         }
                         else
                         {
-                            cleared[r - 1, c - 1] = formula;
+                            targetContents[r - 1, c - 1] = formula;
                         }
                     }
                     else if (IsEmptyFormulaValue(raw))
                     {
-                        cleared[r - 1, c - 1] = string.Empty;
+                        targetContents[r - 1, c - 1] = string.Empty;
                     }
                     else
                     {
                         // If not a formula, use the value from the original sheet's evaluated state
-                        cleared[r - 1, c - 1] = normalizedCalculatedValues[r, c] ?? string.Empty;
+                        targetContents[r - 1, c - 1] = normalizedCalculatedValues[r, c] ?? string.Empty;
                     }
                 }
             }
 
             // Values and formulas are written in one bulk call, and the format paste that follows
             // copies formats only, so it does not overwrite them.
-            SetFormulas(targetSheet.Cells[startRow, startCol].Resize[rowCount, colCount], cleared);
+            SetFormulas(targetSheet.Cells[startRow, startCol].Resize[rowCount, colCount], targetContents);
             // Copy only formats.
             sourceRange.Copy();
             targetSheet.Cells[startRow, startCol].Resize[rowCount, colCount].PasteSpecial(
@@ -1595,11 +1594,11 @@ namespace DallaTec.Utils
                     maxCol++;
                 }
 
-                int minRow = seedRow;
+                int maxRow = seedRow;
                 bool expanding = true;
                 while (expanding)
                 {
-                    int nextRow = minRow + 1;
+                    int nextRow = maxRow + 1;
                     for (int c = minCol; c <= maxCol; c++)
                     {
                         if (!remaining.ContainsKey(CellKey(nextRow, c)))
@@ -1610,12 +1609,12 @@ namespace DallaTec.Utils
                     }
                     if (expanding)
                     {
-                        minRow = nextRow;
+                        maxRow = nextRow;
                     }
                 }
 
                 List<NormalizedCell> rectangle = new List<NormalizedCell>();
-                for (int r = seedRow; r <= minRow; r++)
+                for (int r = seedRow; r <= maxRow; r++)
                 {
                     for (int c = minCol; c <= maxCol; c++)
                     {
