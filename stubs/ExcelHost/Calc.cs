@@ -47,13 +47,13 @@ namespace ExcelHost
         public static void Recalculate(ExcelWorkbook book)
         {
             var cells = book.SheetList.SelectMany(s => s.Data.Where(p => p.Value.Formula != null && (p.Value.Dirty || p.Value.Pending))
-                .OrderBy(p => p.Key.Row).ThenBy(p => p.Key.Col).Select(p => (s, p.Key.Row, p.Key.Col))).ToList();
+                .OrderBy(p => p.Key.Row).ThenBy(p => p.Key.Col).Select(p => (Sheet: s, p.Key.Row, p.Key.Col))).ToList();
             for (int round = 0; round < 20 && cells.Count > 0; round++)
             {
                 if (round > 0)
                     ExcelAsyncUtil.WaitAll(TimeSpan.FromSeconds(30));
                 Evaluate(cells);
-                cells = cells.Where(x => x.Item1.Get(x.Row, x.Col)?.Pending == true).ToList();
+                cells = cells.Where(x => x.Sheet.Get(x.Row, x.Col)?.Pending == true).ToList();
             }
         }
 
@@ -78,12 +78,12 @@ namespace ExcelHost
                 if (!TryReadArgument(sheet, argTexts[i], out args[i]))
                     return;
             object result;
-            int notReady = ExcelAsyncUtil.NotReadyAnswers;
+            int notReadyBefore = ExcelAsyncUtil.NotReadyAnswers;
             callerSheet = sheet; callerRow = row; callerCol = col;
             try { result = ExcelIntegration.Call(name, args); }
             catch (Exception) { result = CellError.Value; }
             finally { callerSheet = null; }
-            cell.Pending = ExcelAsyncUtil.NotReadyAnswers != notReady;
+            cell.Pending = ExcelAsyncUtil.NotReadyAnswers != notReadyBefore;
             SetResult(sheet, row, col, cell, result);
         }
 
@@ -153,7 +153,7 @@ namespace ExcelHost
         static object ArgumentValue(Cell cell) => cell?.Value switch
         {
             null => ExcelEmpty.Value,
-            CellError e => e == CellError.NA ? ExcelError.ExcelErrorNA : (object)ExcelError.ExcelErrorValue,
+            CellError e => e == CellError.NA ? ExcelError.ExcelErrorNA : ExcelError.ExcelErrorValue,
             var v => v,
         };
 

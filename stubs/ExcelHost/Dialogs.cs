@@ -14,14 +14,14 @@ namespace ExcelHost
 {
     static class Dialogs
     {
-        static readonly FieldInfo loaded = typeof(Form).GetField("is_loaded", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo isLoadedField = typeof(Form).GetField("is_loaded", BindingFlags.Instance | BindingFlags.NonPublic);
 
         /// <summary>The open modal dialogs, oldest first; one counts once its Load handlers have run (Mono's flag).</summary>
         public static List<Form> Open()
         {
             for (int attempt = 0; ; attempt++)
             {
-                try { return System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && (loaded == null || (bool)loaded.GetValue(f))).ToList(); }
+                try { return System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && (isLoadedField == null || (bool)isLoadedField.GetValue(f))).ToList(); }
                 catch (InvalidOperationException) when (attempt < 10) { Thread.Sleep(10); }   // changed while read
             }
         }
